@@ -556,7 +556,7 @@ namespace Evvivo.Dl350Importer
 		/// </summary>
 		private void SetBitDataArray()
 		{
-			for (int i = 0; i < this.traceTotalNumber * this.blockNumber; i++)
+			for (int i = 0; i < this.famosDatas.Count; i++)
 			{
 				if (this.famosDatas[i].VDataType == "B16")
 				{
@@ -584,6 +584,7 @@ namespace Evvivo.Dl350Importer
 					}
 
 					this.famosDatas[i].ChannelName = (this.famosDatas[i].ChannelName + "_1").CutLeftString(256);
+					i += 7;
 				}
 			}
 		}

@@ -110,6 +110,28 @@ namespace Evvivo.Dl350Importer.Tests
 		}
 
 		[Fact]
+		public void KeepsTheTraceAfterALogicTraceInEveryBlock()
+		{
+			var path = this.WriteWdf(
+				"logic2",
+				"TraceTotalNumber 2\nTraceNumber 2\nBlockNumber 2\nTraceName LOGIC CH2\nBlockSize 2 2\nVResolution 1 1\nVOffset 0 0\n"
+				+ "VDataType B16 IS2\nVUnit - V\nHResolution 0.1 0.1\nHOffset 0 0\nHUnit s s\n" + Trigger + "TrigTime2 2020/01/02 03:04:06\n",
+				Be(2, 0x01, 0x01, 0x02, 0x00, 7, 8, 9, 10));
+
+			this.importer.LoadData(path);
+
+			var datas = this.importer.GetEnabledFamosData();
+			var block = Enumerable.Range(1, 8).Select(i => "LOGIC_" + i).Concat(new[] { "CH2" });
+			Assert.Equal(block.Concat(block), datas.Select(x => x.ChannelName));
+			Assert.Equal(Enumerable.Range(1, 18), datas.Select(x => x.ChannelID));
+			Assert.Equal(new[] { 9.1837e-041f, 0f }, this.importer.GetSamplingData(1));
+			Assert.Equal(new[] { 7f, 8f }, this.importer.GetSamplingData(9));
+			Assert.Equal(new[] { 0f, 0f }, this.importer.GetSamplingData(10));
+			Assert.Equal(new[] { float.Epsilon, 0f }, this.importer.GetSamplingData(11));
+			Assert.Equal(new[] { 9f, 10f }, this.importer.GetSamplingData(18));
+		}
+
+		[Fact]
 		public void RepeatsTheTracesOfEachBlock()
 		{
 			var path = this.WriteWdf(
