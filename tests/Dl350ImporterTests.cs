@@ -48,6 +48,10 @@ namespace Evvivo.Dl350Importer.Tests
 		public void Dispose()
 		{
 			this.timer.Dispose();
+			if (Directory.Exists(this.folder))
+			{
+				Directory.Delete(this.folder, true);
+			}
 		}
 
 		[Fact]
