@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -313,14 +314,14 @@ namespace Evvivo.Dl350Importer
 							case "VResolution": // SlopeY
 								for (int i = idx2; i < traceNumber + idx2; i++)
 								{
-									this.famosDatas[i].SlopeY = double.Parse(this.ReadWordData(br));
+									this.famosDatas[i].SlopeY = double.Parse(this.ReadWordData(br), CultureInfo.InvariantCulture);
 								}
 
 								break;
 							case "VOffset": // OffsetY
 								for (int i = idx2; i < traceNumber + idx2; i++)
 								{
-									this.famosDatas[i].OffsetY = double.Parse(this.ReadWordData(br));
+									this.famosDatas[i].OffsetY = double.Parse(this.ReadWordData(br), CultureInfo.InvariantCulture);
 								}
 
 								break;
@@ -341,14 +342,14 @@ namespace Evvivo.Dl350Importer
 							case "HResolution": // DeltaX
 								for (int i = idx2; i < traceNumber + idx2; i++)
 								{
-									this.famosDatas[i].DeltaX = double.Parse(this.ReadWordData(br));
+									this.famosDatas[i].DeltaX = double.Parse(this.ReadWordData(br), CultureInfo.InvariantCulture);
 								}
 
 								break;
 							case "HOffset": // OffsetX
 								for (int i = idx2; i < traceNumber + idx2; i++)
 								{
-									this.famosDatas[i].OffsetX = double.Parse(this.ReadWordData(br));
+									this.famosDatas[i].OffsetX = double.Parse(this.ReadWordData(br), CultureInfo.InvariantCulture);
 								}
 
 								break;

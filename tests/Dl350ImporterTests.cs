@@ -1,7 +1,9 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -73,7 +75,17 @@ namespace Evvivo.Dl350Importer.Tests
 				+ "HResolution 0.001 0.002 0.003 0.004\nHOffset -0.5 -0.5 -0.5 -0.5\nHUnit s s s s\n" + Trigger,
 				Be(2, -2, 300).Concat(Be(4, -100000, 70000)).Concat(Be(2, 65535, 2)).Concat(Be(4, 4294967295, 1)).ToArray());
 
-			Assert.True(this.importer.LoadData(path));
+			// 小数点がカンマのロケールでも、ヘッダの小数はピリオドで読む
+			var culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				Assert.True(this.importer.LoadData(path));
+			}
+			finally
+			{
+				Thread.CurrentThread.CurrentCulture = culture;
+			}
 
 			Assert.Equal(4, this.importer.EnabledFamosDataCount());
 			var datas = this.importer.GetEnabledFamosData();
