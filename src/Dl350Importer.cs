@@ -177,8 +177,8 @@ namespace Evvivo.Dl350Importer
 		/// <returns>取り込み対象のFamos配列</returns>
 		public FamosDataEx[] GetEnabledFamosData()
 		{
-			return famosDatas.Where(enabledFamosData => enabledFamosData.ChannelEnabled)
-				.Select(enabledFamosData => enabledFamosData.ToFamosDataEx()).ToArray();
+			return famosDatas.Where(famosData => famosData.ChannelEnabled)
+				.Select(famosData => famosData.ToFamosDataEx()).ToArray();
 		}
 
 		/// <summary>
@@ -188,8 +188,8 @@ namespace Evvivo.Dl350Importer
 		/// <returns>サンプリングデータ</returns>
 		public float[] GetSamplingData(int channelId)
 		{
-			return famosDatas.Where(enabledFamosData => enabledFamosData.ChannelId == channelId)
-				.Select(enabledFamosData => enabledFamosData.SamplingDatas).FirstOrDefault();
+			return famosDatas.Where(famosData => famosData.ChannelId == channelId)
+				.Select(famosData => famosData.SamplingDatas).FirstOrDefault();
 		}
 
 		/// <summary>
@@ -248,7 +248,7 @@ namespace Evvivo.Dl350Importer
 
 					var traceNumber = 0;
 					blockNumber = 0;
-					var idx2 = 0;
+					var firstTraceIndex = 0;
 
 					// HDR_?の終端まで進める
 					var hdr_end = fs.Position + BitConverter.ToInt64(b, 0);
@@ -297,7 +297,7 @@ namespace Evvivo.Dl350Importer
 
 								break;
 							case "TraceName": // チャンネル名
-								for (var i = idx2; i < traceNumber + idx2; i++)
+								for (var i = firstTraceIndex; i < traceNumber + firstTraceIndex; i++)
 								{
 									this.famosDatas[i].ChannelName = this.ReadWordData(br).CutLeftString(256);
 									this.famosDatas[i].ChannelEnabled = true;
@@ -305,63 +305,63 @@ namespace Evvivo.Dl350Importer
 
 								break;
 							case "BlockSize": // サンプリング数
-								for (int i = idx2; i < traceNumber + idx2; i++)
+								for (int i = firstTraceIndex; i < traceNumber + firstTraceIndex; i++)
 								{
 									this.famosDatas[i].BlockSize = ParseCount(this.ReadWordData(br), fs.Length);
 								}
 
 								break;
 							case "VResolution": // SlopeY
-								for (int i = idx2; i < traceNumber + idx2; i++)
+								for (int i = firstTraceIndex; i < traceNumber + firstTraceIndex; i++)
 								{
 									this.famosDatas[i].SlopeY = double.Parse(this.ReadWordData(br), CultureInfo.InvariantCulture);
 								}
 
 								break;
 							case "VOffset": // OffsetY
-								for (int i = idx2; i < traceNumber + idx2; i++)
+								for (int i = firstTraceIndex; i < traceNumber + firstTraceIndex; i++)
 								{
 									this.famosDatas[i].OffsetY = double.Parse(this.ReadWordData(br), CultureInfo.InvariantCulture);
 								}
 
 								break;
 							case "VDataType": // サンプリングデータのタイプ
-								for (int i = idx2; i < traceNumber + idx2; i++)
+								for (int i = firstTraceIndex; i < traceNumber + firstTraceIndex; i++)
 								{
 									this.famosDatas[i].VDataType = this.ReadWordData(br);
 								}
 
 								break;
 							case "VUnit": // UnitY
-								for (int i = idx2; i < traceNumber + idx2; i++)
+								for (int i = firstTraceIndex; i < traceNumber + firstTraceIndex; i++)
 								{
 									this.famosDatas[i].UnitY = this.ReadWordData(br).CutLeftString(256);
 								}
 
 								break;
 							case "HResolution": // DeltaX
-								for (int i = idx2; i < traceNumber + idx2; i++)
+								for (int i = firstTraceIndex; i < traceNumber + firstTraceIndex; i++)
 								{
 									this.famosDatas[i].DeltaX = double.Parse(this.ReadWordData(br), CultureInfo.InvariantCulture);
 								}
 
 								break;
 							case "HOffset": // OffsetX
-								for (int i = idx2; i < traceNumber + idx2; i++)
+								for (int i = firstTraceIndex; i < traceNumber + firstTraceIndex; i++)
 								{
 									this.famosDatas[i].OffsetX = double.Parse(this.ReadWordData(br), CultureInfo.InvariantCulture);
 								}
 
 								break;
 							case "HUnit": // UnitX
-								for (int i = idx2; i < traceNumber + idx2; i++)
+								for (int i = firstTraceIndex; i < traceNumber + firstTraceIndex; i++)
 								{
 									this.famosDatas[i].UnitX = this.ReadWordData(br).CutLeftString(256);
 								}
 
 								if (groupNumber > 1)
 								{
-									idx2 += traceNumber;
+									firstTraceIndex += traceNumber;
 								}
 
 								break;
@@ -439,13 +439,13 @@ namespace Evvivo.Dl350Importer
 				for (var j = 0; j < this.blockNumber; j++)
 				{
 					var index = i + ((this.famosDatas.Count / this.blockNumber) * j);
-					var idx = this.famosDatas[index].BlockSize;
+					var blockSize = this.famosDatas[index].BlockSize;
 					this.famosDatas[index].ChannelId = index + 1;
-					this.famosDatas[index].SamplingDatas = new float[idx];
+					this.famosDatas[index].SamplingDatas = new float[blockSize];
 					switch (this.famosDatas[index].VDataType)
 					{
 						case "B16":
-							for (var s = 0; s < (idx / 2); s++)
+							for (var s = 0; s < (blockSize / 2); s++)
 							{
 								var b1 = br.ReadInt16();
 								b1 >>= 8;
@@ -461,25 +461,25 @@ namespace Evvivo.Dl350Importer
 								this.famosDatas[index + 7].SamplingDatas[s] = this.SetBitData((b1 & 0x80) >> 7, (b2 & 0x80) >> 7);
 							}
 
-							if (idx % 2 != 0)
+							if (blockSize % 2 != 0)
 							{
 								var b1 = br.ReadInt16();
 								b1 >>= 8;
 								var b2 = 0;
-								this.famosDatas[index].SamplingDatas[idx / 2] = this.SetBitData((b1 & 0x1), b2);
-								this.famosDatas[index + 1].SamplingDatas[idx / 2] = this.SetBitData((b1 & 0x2) >> 1, b2);
-								this.famosDatas[index + 2].SamplingDatas[idx / 2] = this.SetBitData((b1 & 0x4) >> 2, b2);
-								this.famosDatas[index + 3].SamplingDatas[idx / 2] = this.SetBitData((b1 & 0x8) >> 3, b2);
-								this.famosDatas[index + 4].SamplingDatas[idx / 2] = this.SetBitData((b1 & 0x10) >> 4, b2);
-								this.famosDatas[index + 5].SamplingDatas[idx / 2] = this.SetBitData((b1 & 0x20) >> 5, b2);
-								this.famosDatas[index + 6].SamplingDatas[idx / 2] = this.SetBitData((b1 & 0x40) >> 6, b2);
-								this.famosDatas[index + 7].SamplingDatas[idx / 2] = this.SetBitData((b1 & 0x80) >> 7, b2);
+								this.famosDatas[index].SamplingDatas[blockSize / 2] = this.SetBitData((b1 & 0x1), b2);
+								this.famosDatas[index + 1].SamplingDatas[blockSize / 2] = this.SetBitData((b1 & 0x2) >> 1, b2);
+								this.famosDatas[index + 2].SamplingDatas[blockSize / 2] = this.SetBitData((b1 & 0x4) >> 2, b2);
+								this.famosDatas[index + 3].SamplingDatas[blockSize / 2] = this.SetBitData((b1 & 0x8) >> 3, b2);
+								this.famosDatas[index + 4].SamplingDatas[blockSize / 2] = this.SetBitData((b1 & 0x10) >> 4, b2);
+								this.famosDatas[index + 5].SamplingDatas[blockSize / 2] = this.SetBitData((b1 & 0x20) >> 5, b2);
+								this.famosDatas[index + 6].SamplingDatas[blockSize / 2] = this.SetBitData((b1 & 0x40) >> 6, b2);
+								this.famosDatas[index + 7].SamplingDatas[blockSize / 2] = this.SetBitData((b1 & 0x80) >> 7, b2);
 							}
 
 							isIncremented = true;
 							break;
 						case "IS2":
-							for (var s = 0; s < idx; s++)
+							for (var s = 0; s < blockSize; s++)
 							{
 								var d = br.ReadInt16();
 								var c = (short)((d >> 8 & 0x00ff) | (d << 8 & 0xff00));
@@ -488,7 +488,7 @@ namespace Evvivo.Dl350Importer
 
 							break;
 						case "IS4":
-							for (var s = 0; s < idx; s++)
+							for (var s = 0; s < blockSize; s++)
 							{
 								var d = br.ReadInt32();
 								var c = (int)((d >> 24 & 0x000000ff) | (d >> 8 & 0x0000ff00) | (d << 8 & 0x00ff0000) | (d << 24 & 0xff000000));
@@ -497,7 +497,7 @@ namespace Evvivo.Dl350Importer
 
 							break;
 						case "IU2":
-							for (var s = 0; s < idx; s++)
+							for (var s = 0; s < blockSize; s++)
 							{
 								var d = br.ReadUInt16();
 								var c = (ushort)((d >> 8 & 0x00ff) | (d << 8 & 0xff00));
@@ -506,7 +506,7 @@ namespace Evvivo.Dl350Importer
 
 							break;
 						case "IU4":
-							for (var s = 0; s < idx; s++)
+							for (var s = 0; s < blockSize; s++)
 							{
 								var d = br.ReadUInt32();
 								var c = (d >> 24 & 0x000000ff) | (d >> 8 & 0x0000ff00) | (d << 8 & 0x00ff0000) | (d << 24 & 0xff000000);
