@@ -234,7 +234,7 @@ namespace Evvivo.Dl350Importer
 			var fileName = Path.GetFileNameWithoutExtension(filePath);
 			while (fs.Position < fs.Length)
 			{
-				if (br.ReadByte() == (int)'X' && new string(br.ReadChars(3)) == "HDR")					// Block名 HDR?_?じゃない場合は無視
+				if (br.ReadByte() == 'X' && new string(br.ReadChars(3)) == "HDR")					// Block名 HDR?_?じゃない場合は無視
 				{
 					var b = new byte[sizeof(long)];
 					b[7] = br.ReadByte();
@@ -483,7 +483,7 @@ namespace Evvivo.Dl350Importer
 							{
 								var d = br.ReadInt16();
 								var c = (short)((d >> 8 & 0x00ff) | (d << 8 & 0xff00));
-								this.famosDatas[index].SamplingDatas[s] = (float)((c) * this.famosDatas[index].SlopeY + this.famosDatas[index].OffsetY);
+								this.famosDatas[index].SamplingDatas[s] = (float)(c * this.famosDatas[index].SlopeY + this.famosDatas[index].OffsetY);
 							}
 
 							break;
@@ -492,7 +492,7 @@ namespace Evvivo.Dl350Importer
 							{
 								var d = br.ReadInt32();
 								var c = (int)((d >> 24 & 0x000000ff) | (d >> 8 & 0x0000ff00) | (d << 8 & 0x00ff0000) | (d << 24 & 0xff000000));
-								this.famosDatas[index].SamplingDatas[s] = (float)((c) * this.famosDatas[index].SlopeY + this.famosDatas[index].OffsetY);
+								this.famosDatas[index].SamplingDatas[s] = (float)(c * this.famosDatas[index].SlopeY + this.famosDatas[index].OffsetY);
 							}
 
 							break;
@@ -501,7 +501,7 @@ namespace Evvivo.Dl350Importer
 							{
 								var d = br.ReadUInt16();
 								var c = (ushort)((d >> 8 & 0x00ff) | (d << 8 & 0xff00));
-								this.famosDatas[index].SamplingDatas[s] = (float)((c) * this.famosDatas[index].SlopeY + this.famosDatas[index].OffsetY);
+								this.famosDatas[index].SamplingDatas[s] = (float)(c * this.famosDatas[index].SlopeY + this.famosDatas[index].OffsetY);
 							}
 
 							break;
@@ -510,7 +510,7 @@ namespace Evvivo.Dl350Importer
 							{
 								var d = br.ReadUInt32();
 								var c = (d >> 24 & 0x000000ff) | (d >> 8 & 0x0000ff00) | (d << 8 & 0x00ff0000) | (d << 24 & 0xff000000);
-								this.famosDatas[index].SamplingDatas[s] = (float)((c) * this.famosDatas[index].SlopeY + this.famosDatas[index].OffsetY);
+								this.famosDatas[index].SamplingDatas[s] = (float)(c * this.famosDatas[index].SlopeY + this.famosDatas[index].OffsetY);
 							}
 
 							break;
